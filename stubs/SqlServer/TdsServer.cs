@@ -177,7 +177,7 @@ namespace SqlServer
                     parameters["@NewItemID"] = id;
                     break;
                 case "Customers_LoadById":
-                    WriteRows(reply, CustomerColumns, _customers.Where(c => c.Key.Equals(parameters["@Id"])).Select(c => c.Value));
+                    WriteRows(reply, CustomerColumns, _customers.TryGetValue((int)parameters["@Id"], out var row) ? new[] { row } : new object[0][]);
                     break;
                 case "Customers_GetList":
                     WriteRows(reply, ListColumns, _customers.Values.Select(c => new[] { c[0], c[1], c[2], c[3],
