@@ -39,13 +39,16 @@ namespace Impexpdata.Core
 
         public DataTable FillDataTable(SqlCommand cmd)
         {
-            cmd.Connection = GetConn();
-            using (var reader = cmd.ExecuteReader())
+            using (var conn = GetConn())
             {
-                var dt = new DataTable();
-                dt.Load(reader);
-                cmd.Connection.Close();
-                return dt;
+                cmd.Connection = conn;
+                using (var reader = cmd.ExecuteReader())
+                {
+                    var dt = new DataTable();
+                    dt.Load(reader);
+                    cmd.Connection.Close();
+                    return dt;
+                }
             }
         }
     }

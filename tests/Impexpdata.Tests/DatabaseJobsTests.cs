@@ -43,5 +43,14 @@ namespace Impexpdata.Tests
             Assert.Contains(lines, line => line.StartsWith("203;Finn;;;"));
             Assert.All(service.GetCustomersFromDatabase(), customer => Assert.NotNull(customer.DateExported));
         }
+
+        [Fact]
+        public void FillDataTableClosesConnectionWhenProcedureFails()
+        {
+            var cmd = new SqlCommand("Customers_Missing") { CommandType = System.Data.CommandType.StoredProcedure };
+
+            Assert.ThrowsAny<SqlException>(() => new DataAccess().FillDataTable(cmd));
+            Assert.Equal(System.Data.ConnectionState.Closed, cmd.Connection.State);
+        }
     }
 }
