@@ -98,6 +98,16 @@ namespace Impexpdata.Core
             return line.StartsWith(Core.Properties.CSVComment);
         }
 
+        private string EscapeCSVField(string field)
+        {
+            if (field.Contains(Core.Properties.CSVDelimiter) || field.Contains("\"") || field.Contains("\r") || field.Contains("\n"))
+            {
+                return "\"" + field.Replace("\"", "\"\"") + "\"";
+            }
+
+            return field;
+        }
+
         public bool IsCustomerExists(int customerId)
         {
             var cmd = new SqlCommand("Customers_LoadById") { CommandType = CommandType.StoredProcedure };
@@ -289,9 +299,9 @@ namespace Impexpdata.Core
                 sb.AppendLine(string.Format("{1}{0}{2}{0}{3}{0}{4}{0}{5}{0}{6}",
                     Core.Properties.CSVDelimiter,
                     customer.Id,
-                    customer.Name,
-                    customer.Notes,
-                    customerCode,
+                    EscapeCSVField(customer.Name),
+                    EscapeCSVField(customer.Notes),
+                    EscapeCSVField(customerCode),
                     customer.DateImported,
                     customer.DateExported));
             }

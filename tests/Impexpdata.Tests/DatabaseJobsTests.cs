@@ -33,6 +33,7 @@ namespace Impexpdata.Tests
             var path = Path.GetTempFileName();
             File.WriteAllLines(path, new[] { "201;Dora;;2", "202;Eve;;7", "203;Finn" });
             service.ImportData(path);
+            service.CreateCustomer(new CustomerInfo { Id = 204, Name = "Gil; Jr", Notes = "say \"hi\"" });
 
             var count = service.ExportData(path);
 
@@ -41,6 +42,7 @@ namespace Impexpdata.Tests
             Assert.Contains(lines, line => line.StartsWith("201;Dora;;Wholesale;"));
             Assert.Contains(lines, line => line.StartsWith("202;Eve;;!!! INVALID CODE !!!;"));
             Assert.Contains(lines, line => line.StartsWith("203;Finn;;;"));
+            Assert.Contains(lines, line => line.StartsWith("204;\"Gil; Jr\";\"say \"\"hi\"\"\";;"));
             Assert.All(service.GetCustomersFromDatabase(), customer => Assert.NotNull(customer.DateExported));
         }
 
