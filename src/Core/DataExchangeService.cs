@@ -100,12 +100,7 @@ namespace Impexpdata.Core
 
         private string EscapeCSVField(string field)
         {
-            if (field.Contains(Core.Properties.CSVDelimiter) || field.Contains("\"") || field.Contains("\r") || field.Contains("\n"))
-            {
-                return "\"" + field.Replace("\"", "\"\"") + "\"";
-            }
-
-            return field;
+            return field.IndexOfAny((Core.Properties.CSVDelimiter + "\"\r\n").ToCharArray()) < 0 ? field : "\"" + field.Replace("\"", "\"\"") + "\"";
         }
 
         public bool IsCustomerExists(int customerId)

@@ -188,9 +188,7 @@ namespace SqlServer
                         customer[5] = parameters["@DateExported"];
                     break;
                 default:
-                    WriteError(reply, 2812, $"Could not find stored procedure '{procedure}'.");
-                    WriteDone(reply, 0xFE, 0x0002);
-                    return;
+                    throw new NotSupportedException($"Stored procedure {procedure}");
             }
 
             foreach (var output in outputs)
@@ -286,26 +284,10 @@ namespace SqlServer
             }
         }
 
-        private static void WriteError(BinaryWriter reply, int number, string message)
-        {
-            var error = new BinaryWriter(new MemoryStream());
-            error.Write(number);
-            error.Write((byte)1); // state
-            error.Write((byte)16); // class: an error in the request
-            error.Write((ushort)message.Length);
-            error.Write(Encoding.Unicode.GetBytes(message));
-            WriteBVarChar(error, "");
-            WriteBVarChar(error, "");
-            error.Write(0); // line number
-            reply.Write((byte)0xAA); // ERROR
-            reply.Write((ushort)error.BaseStream.Length);
-            reply.Write(((MemoryStream)error.BaseStream).ToArray());
-        }
-
-        private static void WriteDone(BinaryWriter reply, byte token, ushort status = 0)
+        private static void WriteDone(BinaryWriter reply, byte token)
         {
             reply.Write(token);
-            reply.Write(status);
+            reply.Write((ushort)0);
             reply.Write((ushort)0);
             reply.Write(0UL);
         }

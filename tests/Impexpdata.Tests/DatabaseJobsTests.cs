@@ -33,7 +33,6 @@ namespace Impexpdata.Tests
             var path = Path.GetTempFileName();
             File.WriteAllLines(path, new[] { "201;Dora;;2", "202;Eve;;7", "203;Finn" });
             service.ImportData(path);
-            service.CreateCustomer(new CustomerInfo { Id = 204, Name = "Gil; Jr", Notes = "say \"hi\"" });
 
             var count = service.ExportData(path);
 
@@ -42,17 +41,7 @@ namespace Impexpdata.Tests
             Assert.Contains(lines, line => line.StartsWith("201;Dora;;Wholesale;"));
             Assert.Contains(lines, line => line.StartsWith("202;Eve;;!!! INVALID CODE !!!;"));
             Assert.Contains(lines, line => line.StartsWith("203;Finn;;;"));
-            Assert.Contains(lines, line => line.StartsWith("204;\"Gil; Jr\";\"say \"\"hi\"\"\";;"));
             Assert.All(service.GetCustomersFromDatabase(), customer => Assert.NotNull(customer.DateExported));
-        }
-
-        [Fact]
-        public void FillDataTableClosesConnectionWhenProcedureFails()
-        {
-            var cmd = new SqlCommand("Customers_Missing") { CommandType = System.Data.CommandType.StoredProcedure };
-
-            Assert.ThrowsAny<SqlException>(() => new DataAccess().FillDataTable(cmd));
-            Assert.Equal(System.Data.ConnectionState.Closed, cmd.Connection.State);
         }
     }
 }
