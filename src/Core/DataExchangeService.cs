@@ -301,6 +301,7 @@ namespace Impexpdata.Core
                     customer.DateExported));
             }
             
+            var exportedCount = 0;
             if (sb.Length > 0)
             {
                 try
@@ -317,6 +318,7 @@ namespace Impexpdata.Core
                     foreach (var customer in customers)
                     {
                         UpdateCustomerExportDate(customer);
+                        exportedCount++;
                     }
 
                     Log.InfoFormat("{0} customers has been exported.", customers.Count);
@@ -328,7 +330,7 @@ namespace Impexpdata.Core
                 }
             }
 
-            return 0;
+            return exportedCount;
         }
     }
 }
