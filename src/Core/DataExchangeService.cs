@@ -307,9 +307,9 @@ namespace Impexpdata.Core
                 try
                 {
                     var directoryPath = Path.GetDirectoryName(filePath);
-                    if (Path.IsPathRooted(filePath) && !Directory.Exists(Path.GetDirectoryName(filePath)))
+                    if (Path.IsPathRooted(filePath) && !Directory.Exists(directoryPath))
                     {
-                        Directory.CreateDirectory(Path.GetDirectoryName(filePath));
+                        Directory.CreateDirectory(directoryPath);
                     }
 
                     File.WriteAllText(filePath, sb.ToString());
