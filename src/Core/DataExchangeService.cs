@@ -126,18 +126,18 @@ namespace Impexpdata.Core
 
         public bool IsImportCustomerValid(string customerImportData)
         {
-            var customerInfo = customerImportData.Split(Convert.ToChar(Core.Properties.CSVDelimiter));
+            var customerFields = customerImportData.Split(Convert.ToChar(Core.Properties.CSVDelimiter));
             var validationResult = new List<string>();
 
             int convertedValue = 0;
-            if (customerInfo.Length > 0 && !int.TryParse(customerInfo[0], out convertedValue))
+            if (customerFields.Length > 0 && !int.TryParse(customerFields[0], out convertedValue))
             {
                 validationResult.Add("Customer ID is invalid.");
             }
 
-            if (customerInfo.Length > 1)
+            if (customerFields.Length > 1)
             {
-                if (string.IsNullOrEmpty(customerInfo[1]))
+                if (string.IsNullOrEmpty(customerFields[1]))
                 {
                     validationResult.Add("Customer name is missing.");
                 }
@@ -187,23 +187,23 @@ namespace Impexpdata.Core
                         var line = sr.ReadLine();
                         if (!string.IsNullOrEmpty(line) && !IsEmptyCSVLine(line) && !IsCommentLine(line) && IsImportCustomerValid(line))
                         {
-                            var customerInfo = line.Split(Convert.ToChar(Core.Properties.CSVDelimiter));
+                            var customerFields = line.Split(Convert.ToChar(Core.Properties.CSVDelimiter));
 
                             var customerData = new CustomerInfo();
 
-                            customerData.Id = Convert.ToInt32(customerInfo[0]);
-                            customerData.Name = customerInfo[1];
+                            customerData.Id = Convert.ToInt32(customerFields[0]);
+                            customerData.Name = customerFields[1];
 
-                            if (customerInfo.Length >= 3)
+                            if (customerFields.Length >= 3)
                             {
-                                customerData.Notes = customerInfo[2];
+                                customerData.Notes = customerFields[2];
                             }
 
                             var isValidConvertedCode = false;
                             var convertedCode = 0;
-                            if (customerInfo.Length >= 4)
+                            if (customerFields.Length >= 4)
                             {
-                                isValidConvertedCode = int.TryParse(customerInfo[3], out convertedCode);
+                                isValidConvertedCode = int.TryParse(customerFields[3], out convertedCode);
                             }
 
                             if (isValidConvertedCode)
