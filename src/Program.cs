@@ -58,7 +58,7 @@ namespace Impexpdata
             }
 
             var itemsCount = 0;
-            var proccessCompleteMessage = string.Empty;
+            var processCompleteMessage = string.Empty;
             switch (args[0])
             {
                 case "-import":
@@ -66,25 +66,25 @@ namespace Impexpdata
                     itemsCount = ImportData(filePath);
                     if (itemsCount == -1)
                     {
-                        proccessCompleteMessage = "Import data file not found.";
+                        processCompleteMessage = "Import data file not found.";
                         break;
                     }
-                    proccessCompleteMessage = $"Import process completed. {itemsCount} item(s) was processed.";
+                    processCompleteMessage = $"Import process completed. {itemsCount} item(s) was processed.";
                     Log.Info("Import process completed.");
                     break;
                 case "-export":
                     Log.Info("Start export data...");
                     itemsCount = ExportData(filePath);
-                    proccessCompleteMessage = $"Export process completed. {itemsCount} item(s) was processed.";
+                    processCompleteMessage = $"Export process completed. {itemsCount} item(s) was processed.";
                     Log.Info("Export process completed.");
                     break;
                 default:
-                    proccessCompleteMessage = "Wrong process type argument value.";
-                    Log.Error(proccessCompleteMessage);
+                    processCompleteMessage = "Wrong process type argument value.";
+                    Log.Error(processCompleteMessage);
                     break;
             }
 
-            Console.WriteLine(proccessCompleteMessage);
+            Console.WriteLine(processCompleteMessage);
             Console.WriteLine("Press any key to exit...");
             Console.ReadKey();
         }
