@@ -129,8 +129,7 @@ namespace Impexpdata.Core
             var customerFields = customerImportData.Split(Convert.ToChar(Core.Properties.CSVDelimiter));
             var validationResult = new List<string>();
 
-            int convertedValue = 0;
-            if (customerFields.Length > 0 && !int.TryParse(customerFields[0], out convertedValue))
+            if (customerFields.Length > 0 && !int.TryParse(customerFields[0], out _))
             {
                 validationResult.Add("Customer ID is invalid.");
             }
