@@ -46,7 +46,6 @@ namespace Impexpdata.Core
                 {
                     var dt = new DataTable();
                     dt.Load(reader);
-                    cmd.Connection.Close();
                     return dt;
                 }
             }
